@@ -69,11 +69,11 @@ namespace CursorTester
 			// can never go out of range.
 			_startPage = (startPage >= 0 && startPage < PageTypes.Length) ? startPage : 0;
 			DataContext = AppState.Current;
-			// Runs before InitializeComponent, so the backdrop and size are set before the XAML
-			// applies its own values.
+			// The backdrop is requested before InitializeComponent; the size can only be clamped
+			// after it, once the XAML has set Width and Height (both are NaN before).
 			ApplyBackdropWithFallback();
-			ClampToWorkingArea();
 			InitializeComponent();
+			ClampToWorkingArea();
 		}
 
 		private void ApplyBackdropWithFallback()
