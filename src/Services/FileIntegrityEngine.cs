@@ -41,7 +41,7 @@ public static class FileIntegrityEngine
                 FileName = fileName, FilePath = path,
                 FileSizeStr = data == null ? "-" : $"{data.Length / 1024.0:0.0} KB",
                 FrameCountStr = "-", ResolutionsStr = "-",
-                HazardStatus = "缺失", HazardColorHex = Bad
+                HazardStatus = data == null ? "缺失" : "损坏", HazardColorHex = Bad
             };
             if (data != null && TryRead(data, out int frameCount, out var frames))
             {
@@ -50,10 +50,6 @@ public static class FileIntegrityEngine
                 item.ResolutionsStr = string.Join(", ", frames[0].Select(image => $"{image.Width}×{image.Height}").Distinct());
                 item.HazardStatus = mono ? "仅单色" : "正常";
                 item.HazardColorHex = mono ? Bad : Ok;
-            }
-            else if (data != null)
-            {
-                item.HazardStatus = "损坏";
             }
 
             var copies = sxsDirs.Select(dir => Path.Combine(dir, fileName)).Where(File.Exists).ToList();
