@@ -241,22 +241,28 @@ public sealed class AppState : BindableBase
         }
     }
 
+    private int _baselineGeneration;
+
     public async Task RefreshBaselineAsync(bool force = false)
     {
-        // The running flag stops overlapping scans; without force an already loaded result is
-        // reused. Each flag is reset in finally so a failed scan can be retried.
-        if (IsBaselineScanning) return;
+        // The running flag stops overlapping scans unless forced, since a change may have come after
+        // the running scan read the settings; only the newest scan publishes and clears the flag.
+        // Without force an already loaded result is reused. The flag is reset in finally so a
+        // failed scan can be retried.
+        if (IsBaselineScanning && !force) return;
         if (BaselineLoaded && !force) return;
+        int generation = ++_baselineGeneration;
         IsBaselineScanning = true;
         try
         {
             var items = await Task.Run(BaselineEngine.Scan);
+            if (generation != _baselineGeneration) return;
             ReplaceAll(BaselineItems, items);
             BaselineLoaded = true;
         }
         finally
         {
-            IsBaselineScanning = false;
+            if (generation == _baselineGeneration) IsBaselineScanning = false;
         }
     }
 

@@ -57,8 +57,8 @@ public static class BaselineEngine
         });
 
         var schemeName = "Windows 默认";
-        // -1 means the Scheme Source value was absent or the key did not exist, which gives a "注意"
-        // verdict instead of normal.
+        // -1 means the Scheme Source value was absent or the key did not exist; it and any value
+        // other than the standard 1 or 2 give a "注意" verdict instead of normal.
         int source = -1;
         using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\Cursors"))
         {
@@ -76,8 +76,8 @@ public static class BaselineEngine
             Category = "指针方案", ItemName = "方案注册表",
             FreshMachineStandard = "Source=1 或 2",
             CurrentState = $"{schemeName} (Source={source})",
-            Verdict = source >= 0 ? "正常" : "注意",
-            VerdictColorHex = source >= 0 ? Ok : Warn,
+            Verdict = source is 1 or 2 ? "正常" : "注意",
+            VerdictColorHex = source is 1 or 2 ? Ok : Warn,
             Details = "当前方案名与来源。"
         });
 
