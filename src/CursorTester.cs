@@ -151,8 +151,8 @@ namespace CursorTester
 			// A click while another operation runs is dropped silently rather than queued.
 			if (!AppState.Current.IsBusy)
 			{
-				string obj = await AppState.Current.ApplySelectedSchemeAsync();
-				MessageBox.Show(this, obj, "应用方案", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+				string message = await AppState.Current.ApplySelectedSchemeAsync();
+				MessageBox.Show(this, message, "应用方案", MessageBoxButton.OK, MessageBoxImage.Asterisk);
 			}
 		}
 
@@ -160,8 +160,8 @@ namespace CursorTester
 		{
 			if (!AppState.Current.IsBusy && MessageBox.Show(this, "将删除无障碍光标残留键值与临时缓存，并刷新系统光标。是否继续？", "清除无障碍残留", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
 			{
-				string obj = await AppState.Current.ResetAccessibilityAsync();
-				MessageBox.Show(this, obj, "清除无障碍残留", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+				string message = await AppState.Current.ResetAccessibilityAsync();
+				MessageBox.Show(this, message, "清除无障碍残留", MessageBoxButton.OK, MessageBoxImage.Asterisk);
 			}
 		}
 	}
@@ -188,11 +188,11 @@ namespace CursorTester.Views
 
 		private async void OnRestoreBaseline(object sender, RoutedEventArgs e)
 		{
-			Window w = Window.GetWindow(this);
-			if (MessageBox.Show(w, "将恢复为出厂默认方案（Windows Aero），当前方案会被替换。是否继续？", "恢复出厂方案", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+			Window window = Window.GetWindow(this);
+			if (MessageBox.Show(window, "将恢复为出厂默认方案（Windows Aero），当前方案会被替换。是否继续？", "恢复出厂方案", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
 			{
-				string obj = await AppState.Current.RestoreCleanBaselineAsync();
-				MessageBox.Show(w, obj, "恢复出厂方案", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+				string message = await AppState.Current.RestoreCleanBaselineAsync();
+				MessageBox.Show(window, message, "恢复出厂方案", MessageBoxButton.OK, MessageBoxImage.Asterisk);
 			}
 		}
 
@@ -289,12 +289,12 @@ namespace CursorTester.Views
 					MessageBox.Show(window, "请先点击「生成报告」。", "提示", MessageBoxButton.OK, MessageBoxImage.Asterisk);
 					return;
 				}
-				string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "docs");
-				Directory.CreateDirectory(path);
+				string docsDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "docs");
+				Directory.CreateDirectory(docsDir);
 				// The file name carries the time to the second, so two saves in the same second
 				// use the same path and the second overwrites the first.
-				string path2 = $"forensic_report_{DateTime.Now:yyyyMMdd_HHmmss}.txt";
-				string fullPath = Path.Combine(path, path2);
+				string fileName = $"forensic_report_{DateTime.Now:yyyyMMdd_HHmmss}.txt";
+				string fullPath = Path.Combine(docsDir, fileName);
 				// Written as UTF-8 so the Chinese text in the report keeps its characters.
 				File.WriteAllText(fullPath, AppState.Current.ReportText, Encoding.UTF8);
 				MessageBox.Show(window, "报告已保存至:\n" + fullPath, "保存成功", MessageBoxButton.OK, MessageBoxImage.Asterisk);
