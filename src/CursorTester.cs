@@ -152,7 +152,7 @@ namespace CursorTester
 			if (!AppState.Current.IsBusy)
 			{
 				string message = await AppState.Current.ApplySelectedSchemeAsync();
-				MessageBox.Show(this, message, "应用方案", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+				MessageBox.Show(this, message, "应用方案", MessageBoxButton.OK, MessageBoxImage.Information);
 			}
 		}
 
@@ -161,7 +161,7 @@ namespace CursorTester
 			if (!AppState.Current.IsBusy && MessageBox.Show(this, "将删除无障碍光标残留键值与临时缓存，并刷新系统光标。是否继续？", "清除无障碍残留", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
 			{
 				string message = await AppState.Current.ResetAccessibilityAsync();
-				MessageBox.Show(this, message, "清除无障碍残留", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+				MessageBox.Show(this, message, "清除无障碍残留", MessageBoxButton.OK, MessageBoxImage.Information);
 			}
 		}
 	}
@@ -192,7 +192,7 @@ namespace CursorTester.Views
 			if (MessageBox.Show(window, "将恢复为出厂默认方案（Windows Aero），当前方案会被替换。是否继续？", "恢复出厂方案", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
 			{
 				string message = await AppState.Current.RestoreCleanBaselineAsync();
-				MessageBox.Show(window, message, "恢复出厂方案", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+				MessageBox.Show(window, message, "恢复出厂方案", MessageBoxButton.OK, MessageBoxImage.Information);
 			}
 		}
 
@@ -273,7 +273,7 @@ namespace CursorTester.Views
 			if (!string.IsNullOrEmpty(reportText))
 			{
 				Clipboard.SetText(reportText);
-				MessageBox.Show(Window.GetWindow(this), "报告已复制到剪贴板。", "成功", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+				MessageBox.Show(Window.GetWindow(this), "报告已复制到剪贴板。", "成功", MessageBoxButton.OK, MessageBoxImage.Information);
 			}
 		}
 
@@ -286,7 +286,7 @@ namespace CursorTester.Views
 				// generated and is not saved.
 				if (string.IsNullOrEmpty(AppState.Current.ReportText) || AppState.Current.ReportText.StartsWith("[提示]"))
 				{
-					MessageBox.Show(window, "请先点击「生成报告」。", "提示", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+					MessageBox.Show(window, "请先点击「生成报告」。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
 					return;
 				}
 				string docsDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "docs");
@@ -297,11 +297,11 @@ namespace CursorTester.Views
 				string fullPath = Path.Combine(docsDir, fileName);
 				// Written as UTF-8 so the Chinese text in the report keeps its characters.
 				File.WriteAllText(fullPath, AppState.Current.ReportText, Encoding.UTF8);
-				MessageBox.Show(window, "报告已保存至:\n" + fullPath, "保存成功", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+				MessageBox.Show(window, "报告已保存至:\n" + fullPath, "保存成功", MessageBoxButton.OK, MessageBoxImage.Information);
 			}
 			catch (Exception ex)
 			{
-				MessageBox.Show(window, "保存报告失败: " + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Hand);
+				MessageBox.Show(window, "保存报告失败: " + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
 			}
 		}
 	}
