@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
 using CursorTester.Services;
@@ -47,7 +46,7 @@ namespace CursorTester
 		}
 	}
 
-	public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, IComponentConnector
+	public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
 	{
 		private static readonly Type[] PageTypes = new Type[]
 		{
@@ -168,7 +167,7 @@ namespace CursorTester
 }
 namespace CursorTester.Views
 {
-	public partial class BaselinePage : Page, IComponentConnector
+	public partial class BaselinePage : Page
 	{
 		public BaselinePage()
 		{
@@ -207,7 +206,7 @@ namespace CursorTester.Views
 		}
 	}
 
-	public partial class FileIntegrityPage : Page, IComponentConnector
+	public partial class FileIntegrityPage : Page
 	{
 		public FileIntegrityPage()
 		{
@@ -226,7 +225,7 @@ namespace CursorTester.Views
 		}
 	}
 
-	public partial class LiveMonitorPage : Page, IComponentConnector
+	public partial class LiveMonitorPage : Page
 	{
 		public LiveMonitorPage()
 		{
@@ -235,7 +234,7 @@ namespace CursorTester.Views
 		}
 	}
 
-	public partial class ProcessScanPage : Page, IComponentConnector
+	public partial class ProcessScanPage : Page
 	{
 		public ProcessScanPage()
 		{
@@ -254,7 +253,7 @@ namespace CursorTester.Views
 		}
 	}
 
-	public partial class ReportPage : Page, IComponentConnector
+	public partial class ReportPage : Page
 	{
 		public ReportPage()
 		{
