@@ -111,10 +111,9 @@ namespace CursorTester
 		{
 			try
 			{
-				int enabled;
 				// A nonzero HRESULT or a failed P/Invoke both count as "not enabled", so the Mica
 				// check fails closed.
-				return DwmIsCompositionEnabled(out enabled) == 0 && enabled != 0;
+				return DwmIsCompositionEnabled(out int enabled) == 0 && enabled != 0;
 			}
 			catch
 			{

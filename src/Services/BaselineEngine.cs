@@ -14,7 +14,6 @@ public static class BaselineEngine
         var list = new List<BaselineItem>(6);
 
         var overrides = new List<string>();
-        bool cursorOverride;
         using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Accessibility"))
         {
             if (key != null)
@@ -31,7 +30,7 @@ public static class BaselineEngine
                 }
             }
         }
-        cursorOverride = overrides.Count > 0;
+        bool cursorOverride = overrides.Count > 0;
         list.Add(new BaselineItem
         {
             Category = "无障碍设置", ItemName = "光标覆盖键值",
