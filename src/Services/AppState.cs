@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Runtime.CompilerServices;
 using System.Windows.Threading;
 using CursorTester.Models;
 using Application = System.Windows.Application;
